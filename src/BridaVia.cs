@@ -176,7 +176,7 @@ namespace BridaVia
             return true;
         }
 
-        private static string RandomHex()
+        internal static string RandomHex()
         {
             byte[] bytes = new byte[32];
             using (var rng = new RNGCryptoServiceProvider()) rng.GetBytes(bytes);
