@@ -128,14 +128,14 @@ namespace BridaVia
                         int colon = line.IndexOf(':');
                         if (colon > 0) headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
                     }
-                    byte[] body = new byte[Number(Value(headers, "Content-Length"))];
+                    byte[] body = new byte[Number(Json.Value(headers, "Content-Length"))];
                     for (int read = 0, n; read < body.Length; read += n)
                         if ((n = stream.Read(body, read, body.Length - read)) == 0) throw new IOException("Połączenie przerwane");
 
-                    string origin = Value(headers, "Origin");
+                    string origin = Json.Value(headers, "Origin");
                     string allowed = Origins.IsAutomaticAllowed(origin) ? origin : null;
                     string json;
-                    int status = Handle(request[0], request[1].Split('?')[0], origin, Value(headers, "X-Token"), body, out json);
+                    int status = Handle(request[0], request[1].Split('?')[0], origin, Json.Value(headers, "X-Token"), body, out json);
                     Send(stream, status, json, allowed, request[0] == "OPTIONS" && status == 204);
                 }
                 catch (Exception ex)
@@ -152,7 +152,7 @@ namespace BridaVia
             Dictionary<string, string> request = ParseBody(body);
             if (method == "POST" && path == "/session")
             {
-                SessionReply reply = _sessions.Open(origin, Value(request, "nonce"));
+                SessionReply reply = _sessions.Open(origin, Json.Value(request, "nonce"));
                 json = reply.Token == null ? Json.Write("status", reply.Status)
                     : Json.Write("status", reply.Status, "token", reply.Token, "expiresIn", reply.ExpiresInSeconds);
                 return reply.HttpStatus;
@@ -182,8 +182,8 @@ namespace BridaVia
         private int Print(Dictionary<string, string> request, string source, out string json)
         {
             byte[] data = null;
-            try { data = Convert.FromBase64String(Value(request, "data")); } catch { }
-            string copiesText = Value(request, "copies");
+            try { data = Convert.FromBase64String(Json.Value(request, "data")); } catch { }
+            string copiesText = Json.Value(request, "copies");
             int copies = copiesText == null ? 1 : Number(copiesText);
             if (data == null || data.Length == 0 || copies < 1)
             {
@@ -192,8 +192,8 @@ namespace BridaVia
             }
             try
             {
-                string printer = PrintService.Print(_config, Value(request, "format"), data,
-                    Value(request, "printer"), copies, Value(request, "title"), source);
+                string printer = PrintService.Print(_config, Json.Value(request, "format"), data,
+                    Json.Value(request, "printer"), copies, Json.Value(request, "title"), source);
                 json = Json.Write("status", "printed", "printer", printer);
                 return 200;
             }
@@ -239,11 +239,6 @@ namespace BridaVia
         {
             try { return Json.Parse(Encoding.UTF8.GetString(body)); }
             catch (FormatException) { return new Dictionary<string, string>(); }
-        }
-
-        private static string Value(Dictionary<string, string> d, string key)
-        {
-            string v; return d.TryGetValue(key, out v) ? v : null;
         }
 
         private static int Number(string text)

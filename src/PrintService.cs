@@ -230,7 +230,7 @@ namespace BridaVia
             foreach (Dictionary<string, string> entry in PrintHistory.Read())
             {
                 string[] cells = new string[Columns.Length];
-                for (int i = 0; i < cells.Length; i++) entry.TryGetValue(Columns[i], out cells[i]);
+                for (int i = 0; i < cells.Length; i++) cells[i] = Json.Value(entry, Columns[i]);
                 list.Items.Add(new ListViewItem(cells));
             }
             Controls.Add(list);
