@@ -101,17 +101,22 @@ namespace BridaVia
         {
             IntPtr handle;
             if (!OpenPrinter(printer, out handle, IntPtr.Zero))
-                throw new Exception("Nie można otworzyć drukarki: " + printer + " (kod " + Marshal.GetLastWin32Error() + ")");
+                throw SpoolerError("Nie można otworzyć drukarki: " + printer);
             try
             {
                 if (StartDocPrinter(handle, 1, new DocInfo { Name = title, DataType = "RAW" }) == 0)
-                    throw new Exception("Drukarka " + printer + " nie przyjęła zlecenia (kod " + Marshal.GetLastWin32Error() + ")");
+                    throw SpoolerError("Drukarka " + printer + " nie przyjęła zlecenia");
                 int written;
                 bool sent = WritePrinter(handle, data, data.Length, out written) && written == data.Length;
                 if (!EndDocPrinter(handle) || !sent)
-                    throw new Exception("Nie udało się wysłać pliku na drukarkę " + printer + " (kod " + Marshal.GetLastWin32Error() + ")");
+                    throw SpoolerError("Nie udało się wysłać pliku na drukarkę " + printer);
             }
             finally { ClosePrinter(handle); }
+        }
+
+        private static Exception SpoolerError(string message)
+        {
+            return new Exception(message + " (kod " + Marshal.GetLastWin32Error() + ")");
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
@@ -182,7 +187,6 @@ namespace BridaVia
                     copy = Path.Combine(CopiesFolder, now.ToString("yyyyMMdd-HHmmss-") + Guid.NewGuid().ToString("N").Substring(0, 8) + ".pdf");
                     File.WriteAllBytes(copy, file);
                 }
-                Directory.CreateDirectory(Config.Folder);
                 File.AppendAllText(FilePath, Json.Write("time", now.ToString("yyyy-MM-dd HH:mm:ss"), "source", source,
                     "title", title, "printer", printer, "result", result, "file", copy) + "\r\n", Encoding.UTF8);
             }
