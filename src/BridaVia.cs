@@ -558,6 +558,7 @@ namespace BridaVia
                 string text = message.Length <= 250 ? message : message.Substring(0, 250);
                 if (_ui != null)
                     _ui.Post(delegate {
+                        _balloonOffersUpdate = false;
                         ShowBalloon("Pelrilio printer - błąd", text, ToolTipIcon.Error, ErrorCooldown);
                     }, null);
             };

@@ -372,7 +372,12 @@ namespace BridaVia
             string part = targetPath + ".part";
             TryDelete(part);
             using (WebClient wc = NewClient())
-                wc.DownloadFile(info.Url, part);
+            {
+                // WebClient wraps a folder that cannot be written in a WebException; the access
+                // error itself is passed on, so the caller names the folder.
+                try { wc.DownloadFile(info.Url, part); }
+                catch (WebException ex) { if (ex.InnerException is UnauthorizedAccessException) throw ex.InnerException; throw; }
+            }
 
             FileInfo fi = new FileInfo(part);
             // An empty file or one over 50 MB is rejected before hashing.

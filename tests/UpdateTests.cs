@@ -83,6 +83,10 @@ namespace BridaVia.Tests
             info.Sha256 = Updater.Sha256File(source);
             Updater.Download(info, target);
             Assert.Equal("nowa wersja", File.ReadAllText(target));
+
+            // A folder in the part file's place gives the access error of a folder that cannot be written.
+            Directory.CreateDirectory(target + ".part");
+            Assert.Throws<UnauthorizedAccessException>(delegate { Updater.Download(info, target); });
         }
 
         [Fact]
