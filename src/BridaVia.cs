@@ -87,10 +87,10 @@ namespace BridaVia
                 {
                     // Safe to index directly: Cleanup and ClearSessions always remove the token
                     // and its nonce key together, so the two maps stay in step.
-                    Session ex = _sessions[existingToken];
+                    Session existing = _sessions[existingToken];
                     return new SessionReply {
                         Status = "approved", Token = existingToken,
-                        ExpiresInSeconds = Math.Max(1, (int)(ex.Expires - now).TotalSeconds),
+                        ExpiresInSeconds = Math.Max(1, (int)(existing.Expires - now).TotalSeconds),
                         HttpStatus = 200
                     };
                 }
@@ -316,14 +316,14 @@ namespace BridaVia
 
             // Aktualizacje
             Button checkNow = new Button { Text = "Sprawdź aktualizacje" };
-            int checkWidth = Dpi.S(160f); int chrowH = ButtonHeight();
+            int checkWidth = Dpi.S(160f); int checkHeight = ButtonHeight();
             _autoUpdate.AutoSize = true;
             _autoUpdate.Text = "Aktualizuj automatycznie (wersja " + Updater.CurrentVersionText + ")";
             _autoUpdate.Checked = config.AutoUpdate;
             Controls.Add(_autoUpdate);
             _autoUpdate.Size = _autoUpdate.PreferredSize;
-            _autoUpdate.Location = new Point(left, y + (chrowH - _autoUpdate.Height) / 2);
-            checkNow.SetBounds(left + fieldWidth - checkWidth, y, checkWidth, chrowH);
+            _autoUpdate.Location = new Point(left, y + (checkHeight - _autoUpdate.Height) / 2);
+            checkNow.SetBounds(left + fieldWidth - checkWidth, y, checkWidth, checkHeight);
             checkNow.Click += delegate {
                 if (Program.Updates != null) Program.Updates.CheckNow();
                 else MessageBox.Show(this, "Aktualizacje będą dostępne po zamknięciu tego okna.", "Pelrilio printer");

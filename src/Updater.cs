@@ -117,12 +117,12 @@ namespace BridaVia
 
         private void Fail(UpdateInfo info, Exception ex, bool manual)
         {
-            string iz = info != null ? Updater.CurrentVersionText + " → " + info.VersionText : "";
+            string versions = info != null ? Updater.CurrentVersionText + " → " + info.VersionText : "";
             // Brak internetu przy cichym sprawdzaniu nie trafia do dziennika.
-            bool oflajn = ex is WebException;
+            bool offline = ex is WebException;
             // Network errors during timed checks are not logged. All other errors, and every error
             // from a manual check, are logged.
-            if (manual || !oflajn) PrintService.LogUpdate("BŁĄD", iz, ex.Message);
+            if (manual || !offline) PrintService.LogUpdate("BŁĄD", versions, ex.Message);
             // Timed checks that fail before a manifest is read stay silent.
             if (manual || info != null) Say("Aktualizacja nie powiodła się: " + ex.Message, true);
         }
@@ -292,8 +292,8 @@ namespace BridaVia
             using (WebClient wc = NewClient())
             {
                 // Omija pamięć podręczną CDN/proxy.
-                string query = uri.Query.Length > 0 ? "&" : "?";
-                json = wc.DownloadString(uri.AbsoluteUri + query + "t=" + DateTime.UtcNow.Ticks);
+                string separator = uri.Query.Length > 0 ? "&" : "?";
+                json = wc.DownloadString(uri.AbsoluteUri + separator + "t=" + DateTime.UtcNow.Ticks);
             }
             return ParseManifest(json, uri);
         }
