@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using BridaVia;
 
 namespace BridaVia
 {

@@ -282,7 +282,7 @@ namespace BridaVia
         {
             // Włącza nowsze wersje TLS, jeśli system je obsługuje.
             try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)12288; } catch { }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13; } catch { }
         }
 
         public static UpdateInfo Fetch(string manifestUrl)
